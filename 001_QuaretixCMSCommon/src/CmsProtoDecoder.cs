@@ -1,0 +1,27 @@
+using System.Text;
+
+namespace Quaretix.CMS.Common
+{
+    public delegate void MessageHandlerDelegate(object sender, IMessage msg);
+    public delegate void ResponseHandlerDelegate(object sender, IResponse msg);
+    
+	
+	/// <summary>
+	/// Reading side of the protocol; Prepare comes first, then messages go to the handlers or are
+	/// waited on.
+	/// </summary>
+	public abstract class CmsProtoDecoder
+	{
+		public abstract void Prepare();
+		
+		public abstract System.Text.Encoding Encoding { get; }
+		
+		public abstract IMessage WaitForMessage();
+		
+		public abstract MessageHandlerDelegate MessageHandler { set; }
+		public abstract ResponseHandlerDelegate ResponseHandler { set; }
+
+		public abstract bool ReceiveMessage();
+	}
+    
+}
