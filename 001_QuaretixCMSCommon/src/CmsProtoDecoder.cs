@@ -2,9 +2,6 @@ using System.Text;
 
 namespace Quaretix.CMS.Common
 {
-    public delegate void MessageHandlerDelegate(object sender, IMessage msg);
-    public delegate void ResponseHandlerDelegate(object sender, IResponse msg);
-    
 	
 	/// <summary>
 	/// Reading side of the protocol; Prepare comes first, then messages go to the handlers or are

@@ -11,14 +11,14 @@ namespace Quaretix.CMS.Common
         /// <summary>
         /// Reports absence through found, letting callers tell a missing key from a stored value.
         /// </summary>
-        string GetParam(string key, out bool found);
+        string GetParam(string key, ref bool found);
         string GetParam(string key);
         bool TryGetParam(string p, out string value);
         void SetParam(string key, string value);
         void SetParam(string key, int value);
         string this[string key] { get; set; }
         void SetTable(string key, DataTable tbl);
-        DataTable GetTable(string key, out bool found);
+        DataTable GetTable(string key, ref bool found);
         DataTable GetTable(string key);
         BinaryData GetBinaryData();
         bool HasBinaryData { get; }

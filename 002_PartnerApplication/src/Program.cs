@@ -61,7 +61,7 @@ namespace PartnerApplication
         {
             switch (error.ErrorType)
             {
-                case (CZErrorType.Syntax):
+                case (CZErrorType.SyntaxError):
                     Console.WriteLine("Syntax error:");
                     Console.WriteLine("{0} ({1}) param={2} value={3}",
                                       ((CZSyntaxError)error).Description,
@@ -69,35 +69,35 @@ namespace PartnerApplication
                                       ((CZSyntaxError)error).ParamName,
                                       ((CZSyntaxError)error).ErrorValue);
                     break;
-                case (CZErrorType.Runtime):
+                case (CZErrorType.RuntimeError):
                     Console.WriteLine("Runtime error:");
                     Console.WriteLine("{0} ({1}) value={2}",
                                       ((CZRuntimeError)error).Description,
                                       ((CZRuntimeError)error).Number,
                                       ((CZRuntimeError)error).ErrorValue);
                     break;
-                case (CZErrorType.Sql):
+                case (CZErrorType.SqlError):
                     Console.WriteLine("Sql error:");
                     Console.WriteLine("{0}", ((CZSqlError)error).Detail);
                     break;
-                case (CZErrorType.CZNic):
+                case (CZErrorType.CzNicError):
                     Console.WriteLine("CZ.NIC error:");
                     Console.WriteLine("({0}) {1}, object={2}",
                                       ((CZNicError)error).Code,
                                       ((CZNicError)error).Message,
                                       ((CZNicError)error).ObjectId);
                     break;
-                case (CZErrorType.CZNicException):
+                case (CZErrorType.CzNicException):
                     Console.WriteLine("CZ.NIC exception:");
                     Console.WriteLine("{0}", ((CZNicException)error).Description);
                     break;
                 case (CZErrorType.AccessDenied):
                     Console.WriteLine("Access denied.");
                     break;
-                case (CZErrorType.Unknown):
+                case (CZErrorType.UnknownError):
                     Console.WriteLine("Unknown error.");
                     break;
-                case (CZErrorType.noError):
+                case (CZErrorType.NoError):
                     Console.WriteLine("No error occured.");
                     break;
                 // Reached only for ErrorType values not listed above; it prints a message instead

@@ -58,10 +58,10 @@ namespace QUAVIVEL.Client
 					// without); otherwise the host string is passed as given.
 					if (isTesting)
 					{
-						if (useSsl) cms=new SyncClient(CmsProtocol.Version12, SyncClient.GetEndPoint(remoteHost, 6735), useSsl, remoteHost);
-						else cms=new SyncClient(CmsProtocol.Version12, SyncClient.GetEndPoint(remoteHost, 6734), useSsl, remoteHost);
+						if (useSsl) cms=new SyncClient(CmsProtocol.Cmsp2, SyncClient.GetEndPoint(remoteHost, 6735), useSsl, remoteHost);
+						else cms=new SyncClient(CmsProtocol.Cmsp2, SyncClient.GetEndPoint(remoteHost, 6734), useSsl, remoteHost);
 					}
-					else cms=new SyncClient(CmsProtocol.Version12, remoteHost, useSsl);
+					else cms=new SyncClient(CmsProtocol.Cmsp2, remoteHost, useSsl);
 
 					if (cms == null) throw new Exception("Cannot connect...");
 					connected=true;

@@ -61,7 +61,7 @@ namespace Quaretix.CMS.Client
 
 			// The decoder is always the Cmsp2 XML decoder, whichever protocol was chosen.
 			m_Decoder	= new Cmsp2XmlDecoder(
-				m_Stream, MessageNotifyType.AllMessages, m_Creator);
+				m_Stream, MessageNotifyType.SyncReturn, m_Creator);
 			switch (proto)
 			{
 				case CmsProtocol.Cmsp:

@@ -82,7 +82,7 @@ namespace Quaretix.CMS.Common.Core
 			}
 		}
 		
-		public string GetParam(string key, out bool found)
+		public string GetParam(string key, ref bool found)
 		{
 			string retval;
 			found = m_params.TryGetValue(key, out retval);
@@ -142,7 +142,7 @@ namespace Quaretix.CMS.Common.Core
 		}
 
 		
-		public DataTable GetTable(string key, out bool found)
+		public DataTable GetTable(string key, ref bool found)
 		{
 			// m_tables is lazy-initialized
 			if(m_tables == null) {
