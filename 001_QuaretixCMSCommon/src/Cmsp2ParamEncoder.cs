@@ -76,6 +76,7 @@ namespace Quaretix.CMS.Common
                     len_accum = 0;
                     // write the substituted sequence
                     sb.Append(@"\\");
+                    continue;
                 } else if(letter < ' ') {
                     switch(letter) {
 	            	    // ok, keep as is

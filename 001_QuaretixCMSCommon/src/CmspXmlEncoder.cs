@@ -177,12 +177,11 @@ namespace Quaretix.CMS.Common
 								if(chcode != 0) {
 									++ chcode;
 									if(chcode > 'z') {
-										// Setting chcode to 0 marks the switch to x-names; the
-										// check below then counts the first x-name from zero.
+										// Setting chcode to 0 marks the switch to x-names,
+										// which count from zero.
 										chcode = (char)0;
 									}
-								}
-								if(chcode == 0) {
+								} else {
 									++ unnamed_code;
 								}
 							}
