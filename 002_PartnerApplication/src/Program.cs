@@ -196,7 +196,7 @@ namespace PartnerApplication
         {
             try
             {
-                QUAVIVELClient client = new QUAVIVELClient("admin.registrar.example", true, true);
+                QUAVIVELClient client = new QUAVIVELClient(args.Length > 0 ? args[0] : "admin.registrar.example", true, true);
                 client.Connect();
 
                 UserLogin(client, "CZ-xxx", "heslo", "cs", 1);                
