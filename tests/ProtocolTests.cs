@@ -117,6 +117,11 @@ namespace Tests
             string wire = Encoding.ASCII.GetString(ms.ToArray());
             Assert.DoesNotContain("<?xml", wire);
             Assert.Contains("\\q", wire);
+            CmspProtocolStream whole = new CmspProtocolStream(new MemoryStream(ms.ToArray()));
+            Assert.False(whole.CanSeek);
+            MemoryStream copy = new MemoryStream();
+            whole.CopyTo(copy);
+            Assert.Equal(copy.Length, new CmspProtocolStream(new MemoryStream(ms.ToArray())).Length);
 
             Cmsp2XmlDecoder dec = new Cmsp2XmlDecoder(new CmspProtocolStream(new MemoryStream(ms.ToArray())),
                 MessageNotifyType.SyncReturn, new Creator());

@@ -52,7 +52,7 @@ namespace Quaretix.CMS.Common
         }
         public override bool CanSeek
         {
-            get { return m_Stream.CanSeek; }
+            get { return false; }
         }
         public override bool CanWrite
         {
@@ -64,8 +64,8 @@ namespace Quaretix.CMS.Common
         }
         public override long Length
         {
-            // Reports only the inner stream's length, without the header and footer.
-            get { return m_Stream.Length; }
+            // The inner stream's length plus the header and footer that Read adds.
+            get { return m_HeaderData.Length + m_Stream.Length + m_FooterData.Length; }
         }
         public override long Position
         {
