@@ -160,7 +160,7 @@ namespace Quaretix.CMS.Common
         public void AddRow(object f1)
         {
             if (1 != Width) throw new InvalidNumberOfItemsException(1);
-            if (f1==null) throw new DataTableFieldMustNotBeNull(1);
+            if (f1==null) throw new DataTableFieldMustNotBeNull(0);
             DataTableRow r=new DataTableRow(1);
             r[0]=f1.ToString();
             m_table.Add(r);
@@ -169,7 +169,7 @@ namespace Quaretix.CMS.Common
         public void AddRow(string f1)
         {
             if (1 != Width) throw new InvalidNumberOfItemsException(1);
-            if (f1==null) throw new DataTableFieldMustNotBeNull(1);
+            if (f1==null) throw new DataTableFieldMustNotBeNull(0);
             DataTableRow r=new DataTableRow(1);
             r[0]=f1;
             m_table.Add(r);
@@ -179,8 +179,8 @@ namespace Quaretix.CMS.Common
         public void AddRow(object f1, object f2)
         {
             if (2 != Width) throw new InvalidNumberOfItemsException(2);
-            if (f1==null) throw new DataTableFieldMustNotBeNull(1);
-            if (f2==null) throw new DataTableFieldMustNotBeNull(2);
+            if (f1==null) throw new DataTableFieldMustNotBeNull(0);
+            if (f2==null) throw new DataTableFieldMustNotBeNull(1);
             DataTableRow r=new DataTableRow(2);
             r[0]=f1.ToString();
             r[1]=f2.ToString();
@@ -190,9 +190,9 @@ namespace Quaretix.CMS.Common
         public void AddRow(object f1, object f2, object f3)
         {
             if (3 != Width) throw new InvalidNumberOfItemsException(3);
-            if (f1==null) throw new DataTableFieldMustNotBeNull(1);
-            if (f2==null) throw new DataTableFieldMustNotBeNull(2);
-            if (f3==null) throw new DataTableFieldMustNotBeNull(3);
+            if (f1==null) throw new DataTableFieldMustNotBeNull(0);
+            if (f2==null) throw new DataTableFieldMustNotBeNull(1);
+            if (f3==null) throw new DataTableFieldMustNotBeNull(2);
             DataTableRow r=new DataTableRow(3);
             r[0]=f1.ToString();
             r[1]=f2.ToString();
