@@ -616,8 +616,7 @@ namespace QUAVIVEL.Client
 
             Message msg = new Message(2251799813816331UL, mid);
             msg.SetParamOrNone("domain_name", domainName);
-            // The new registrar's identifier is sent under the parameter name "nsset".
-            msg.SetParamOrNone("nsset", nId);
+            msg.SetParamOrNone("registrar", nId);
             msg.SetParamOrNone("current_auth_info", curAuthInfo);
 
             IResponse resp = m_client.SendMessage(msg);

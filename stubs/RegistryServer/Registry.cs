@@ -104,7 +104,7 @@ namespace RegistryServer
             On(Domain, 6, 50005, (s, q, r) => CreateOrder(s, q));
             On(Domain, 8, 50006, (s, q, r) => Update(s, Domain, q, "contact"));
             On(Domain, 10, 50008, (s, q, r) => SendAuthInfo(Domain, q));
-            On(Domain, 11, 50009, (s, q, r) => Transfer(s, Domain, q, Req(q, "nsset")));
+            On(Domain, 11, 50009, (s, q, r) => Transfer(s, Domain, q, Req(q, "registrar")));
             On(Domain, 12, 50010, (s, q, r) => ReplaceNsSet(q, r));
             On(Domain, 13, 50011, (s, q, r) => RenewOrder(s, q));
             On(Domain, 14, 50012, (s, q, r) => ListInvoiced(s, r));
