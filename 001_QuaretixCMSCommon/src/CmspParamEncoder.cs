@@ -87,7 +87,7 @@ namespace Quaretix.CMS.Common
         {
             if (s==null) return "";
             StringBuilder sb=new StringBuilder();
-            Encode((object)s, sb);
+            Encode(s, sb);
             return sb.ToString();
         }
         /// <summary>

@@ -229,7 +229,7 @@ namespace Quaretix.CMS.Common
 			byte[] bytes = bd.Data;
 			int cnt = bytes.Length;
 			//
-			if(bytes.LongLength >= Math.Min(2147483648L, (long)int.MaxValue)) {
+			if(bytes.LongLength >= int.MaxValue) {
 				// too big... fall back
 				WriteBase64BinaryData(bd);
 				return;

@@ -60,7 +60,7 @@ namespace QUAVIVEL.Client
             byte alg, digest_type;
             int maxsiglife;
             bool table_exists = false;
-            DataTable val = ((IMessage)resp).GetTable(tableName, ref table_exists);
+            DataTable val = resp.GetTable(tableName, ref table_exists);
             if (table_exists && val.Count > 0)
             {
                 retVal = new DSType[val.Count];
@@ -117,13 +117,13 @@ namespace QUAVIVEL.Client
             bool param_exists = false;
             if (resp.Result.Value == 2251799813931858ul)
             {
-                info.Id = ((IMessage)resp).GetParam("id", ref param_exists);
-                info.CrDate = ((IMessage)resp).GetParam("cr_date", ref param_exists);
-                info.ClId = ((IMessage)resp).GetParam("cl_id", ref param_exists);
-                info.CrId = ((IMessage)resp).GetParam("cr_id", ref param_exists);
-                info.UpId = ((IMessage)resp).GetParam("up_id", ref param_exists);
-                info.UpDate = ((IMessage)resp).GetParam("up_date", ref param_exists);
-                info.TrDate = ((IMessage)resp).GetParam("tr_date", ref param_exists);
+                info.Id = resp.GetParam("id", ref param_exists);
+                info.CrDate = resp.GetParam("cr_date", ref param_exists);
+                info.ClId = resp.GetParam("cl_id", ref param_exists);
+                info.CrId = resp.GetParam("cr_id", ref param_exists);
+                info.UpId = resp.GetParam("up_id", ref param_exists);
+                info.UpDate = resp.GetParam("up_date", ref param_exists);
+                info.TrDate = resp.GetParam("tr_date", ref param_exists);
                 info.Tech = QUAVIVELClient.ReadTable(resp, "tech");
                 // DS records are read with the local parser because they are a five-column table
                 // and not a flat list.
@@ -169,7 +169,7 @@ namespace QUAVIVEL.Client
                 retVal = true;
                 // Like the name-server check, a success reply whose avail does not parse is turned
                 // into an unknown error.
-                if (!QUAVIVELClient.BoolTryParse(((IMessage)resp).GetParam("avail", ref param_exists), out check.Avail))
+                if (!QUAVIVELClient.BoolTryParse(resp.GetParam("avail", ref param_exists), out check.Avail))
                 {
                     error = new CZUnknownError();
                     retVal = false;

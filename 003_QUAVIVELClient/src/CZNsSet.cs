@@ -207,7 +207,7 @@ namespace QUAVIVEL.Client
                 retVal = true;
                 // If avail cannot be parsed the call fails with an unknown error even though the
                 // server reported success; the reason table is still read.
-                if (!QUAVIVELClient.BoolTryParse(((IMessage)resp).GetParam("avail", ref param_exists), out check.Avail))
+                if (!QUAVIVELClient.BoolTryParse(resp.GetParam("avail", ref param_exists), out check.Avail))
                 {
                     error = new CZUnknownError();
                     retVal = false;
@@ -310,13 +310,13 @@ namespace QUAVIVEL.Client
             {
                 // Each field shares one existence flag that is never read, so missing fields come
                 // back as whatever GetParam returns for them.
-                info.Id = ((IMessage)resp).GetParam("id", ref param_exists);
-                info.CrDate = ((IMessage)resp).GetParam("cr_date", ref param_exists);
-                info.ClId = ((IMessage)resp).GetParam("cl_id", ref param_exists);
-                info.CrId = ((IMessage)resp).GetParam("cr_id", ref param_exists);
-                info.UpId = ((IMessage)resp).GetParam("up_id", ref param_exists);
-                info.UpDate = ((IMessage)resp).GetParam("up_date", ref param_exists);
-                info.TrDate = ((IMessage)resp).GetParam("tr_date", ref param_exists);
+                info.Id = resp.GetParam("id", ref param_exists);
+                info.CrDate = resp.GetParam("cr_date", ref param_exists);
+                info.ClId = resp.GetParam("cl_id", ref param_exists);
+                info.CrId = resp.GetParam("cr_id", ref param_exists);
+                info.UpId = resp.GetParam("up_id", ref param_exists);
+                info.UpDate = resp.GetParam("up_date", ref param_exists);
+                info.TrDate = resp.GetParam("tr_date", ref param_exists);
                 info.Tech = QUAVIVELClient.ReadTable(resp, "tech");
                 // Names come back as one table while addresses come back as ten numbered tables,
                 // one per name-server slot.

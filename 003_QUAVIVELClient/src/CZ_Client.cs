@@ -184,7 +184,7 @@ namespace QUAVIVEL.Client
 				DataTable table=new DataTable(data[0].Length);
 				foreach(string[] tmpArray in data)
 				{
-					table.AddRow((object[])tmpArray);
+					table.AddRow(tmpArray);
 				}
 				if (table.Count > 0)
 				{
