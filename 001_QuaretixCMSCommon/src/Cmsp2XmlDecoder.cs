@@ -122,8 +122,7 @@ namespace Quaretix.CMS.Common
 
 			try
 			{
-				IMessage message = null;
-				message = ReadNextMessage();
+				IMessage message = ReadNextMessage();
 				if (message != null)
 				{
 					InvokeDelegateWithMessage(message);
@@ -631,7 +630,7 @@ namespace Quaretix.CMS.Common
 
 		private void ParseB64GzBindataBody(IMessage msg, int size)
 		{
-			StringBuilder b64_array = ReadBindataTextBody(Math.Min(Math.Max(size / 10, 512), 512 << 10));
+			StringBuilder b64_array = ReadBindataTextBody(Math.Min(Math.Max(size / 10, 512), MaxBindataCapacity));
 			byte[] data;
 			try
 			{

@@ -148,7 +148,6 @@ namespace Quaretix.CMS.Common
         {
             if (items.Length != Width) throw new InvalidNumberOfItemsException(items.Length);
             DataTableRow row = new DataTableRow(Width);
-            System.Collections.IEnumerator i = items.GetEnumerator();
             for (int ix = 0; ix < row.Width; ix++ )
             {
                 if (items[ix]==null) throw new DataTableFieldMustNotBeNull(ix);

@@ -362,9 +362,8 @@ namespace Quaretix.CMS.Client
 		{
 			// Only the first resolved address is used; no other addresses are tried if it fails.
 			System.Net.IPHostEntry info = System.Net.Dns.GetHostEntry(remote_host);
-			System.Net.IPEndPoint  ep   = new System.Net.IPEndPoint(
+			return new System.Net.IPEndPoint(
 				info.AddressList[0], port);
-			return ep;
 		}
 	}
 }
