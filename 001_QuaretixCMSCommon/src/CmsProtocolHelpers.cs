@@ -88,9 +88,9 @@ namespace Quaretix.CMS.Common
 		/// </summary>
 		public static string EndPointIPToString(System.Net.EndPoint endpoint)
 		{
-			System.Net.IPEndPoint fep = endpoint as System.Net.IPEndPoint;
-			if(fep != null) {
-				return fep.Address.ToString();
+			System.Net.IPEndPoint ip_endpoint = endpoint as System.Net.IPEndPoint;
+			if(ip_endpoint != null) {
+				return ip_endpoint.Address.ToString();
 			}
 			return endpoint.ToString();
 		}

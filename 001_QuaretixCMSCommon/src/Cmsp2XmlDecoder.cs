@@ -424,7 +424,7 @@ namespace Quaretix.CMS.Common
 			if (value == null)
 				throw new XmlStreamSyntaxErrorException("Missing 'v' attribute of param node.");
 
-			ParseEmptyNodeReminder(name);
+			ParseEmptyNodeRemainder(name);
 		}
 
 		/**
@@ -500,9 +500,9 @@ namespace Quaretix.CMS.Common
 		/**
 		* Przetworzenie wêz³a table/i.
 		*/
-		private void ParseTableItem(int dim, List<DataTableRow> tbld)
+		private void ParseTableItem(int dim, List<DataTableRow> rows)
 		{
-			DataTableRow tbli = new DataTableRow(dim);
+			DataTableRow row = new DataTableRow(dim);
 			int cols = 0;
 			if (m_Reader.HasAttributes)
 			{
@@ -511,14 +511,14 @@ namespace Quaretix.CMS.Common
 					if (cols >= dim)
 						throw new XmlStreamSyntaxErrorException("Invalid table item width.");
 					string item_val = m_Reader.Value;
-					tbli[cols++] = m_ParamEncoder.Decode(item_val, m_InputEncoding);
+					row[cols++] = m_ParamEncoder.Decode(item_val, m_InputEncoding);
 				}
 				m_Reader.MoveToElement();
 			}
 			if (cols != dim)
 				throw new XmlStreamSyntaxErrorException("Invalid table item width.");
-			ParseEmptyNodeReminder("i");
-			tbld.Add(tbli);
+			ParseEmptyNodeRemainder("i");
+			rows.Add(row);
 		}
 
 		/**
@@ -720,7 +720,7 @@ namespace Quaretix.CMS.Common
 				}
 				m_Reader.MoveToElement();
 			}
-			ParseEmptyNodeReminder("result");
+			ParseEmptyNodeRemainder("result");
 		}
     
 		/**
@@ -728,7 +728,7 @@ namespace Quaretix.CMS.Common
 		*	- wêze³ jest pusty: <node att1="..." att2="..." ... />
 		*	- wêze³ zawiera inne wêz³y, co jest niedozwolone: <node><**ANY**></node>
 		*/
-		private void ParseEmptyNodeReminder(string node)
+		private void ParseEmptyNodeRemainder(string node)
 		{
 			if (m_Reader.IsEmptyElement)
 				return;

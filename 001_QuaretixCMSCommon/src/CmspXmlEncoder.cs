@@ -123,11 +123,11 @@ namespace Quaretix.CMS.Common
 			m_Writer.WriteAttributeString("mid", Convert.ToString(msg.Mid));
 			//
 			if(msg.IsResponse) {
-				IResponse rm = (IResponse)msg;
+				IResponse resp = (IResponse)msg;
 				//
 				m_Writer.WriteStartElement("result");
 				{
-					m_Writer.WriteAttributeString("v", rm.Result.ToString());
+					m_Writer.WriteAttributeString("v", resp.Result.ToString());
 				}
 				m_Writer.WriteEndElement();
 			}
@@ -152,27 +152,27 @@ namespace Quaretix.CMS.Common
 				// Table names pass through the param encoder like values, so they may come out
 				// ^-escaped.
 				foreach(KeyValuePair<string, DataTable> kvp in msg.Tables) {
-					DataTable demt = kvp.Value;
-					if(demt == null) {
+					DataTable table = kvp.Value;
+					if(table == null) {
 						throw new TableMustNotBeNullException(kvp.Key);
 					}
 					m_Writer.WriteStartElement("table");
 					{
 						m_Writer.WriteAttributeString("name", m_ParamEncoder.Encode(kvp.Key));
-						m_Writer.WriteAttributeString("dim", Convert.ToString(demt.Width));
-						m_Writer.WriteAttributeString("count", Convert.ToString(demt.Count));
+						m_Writer.WriteAttributeString("dim", Convert.ToString(table.Width));
+						m_Writer.WriteAttributeString("count", Convert.ToString(table.Count));
 						//
-						foreach(DataTableRow rpr in demt.TableRep) {
+						foreach(DataTableRow row in table.TableRep) {
 							m_Writer.WriteStartElement("i");
 							// write values
 							char chcode = 'a';
 							// Columns are named a to z, then x0, x1 and so on; column 27 is "x0",
 							// column 28 is "x1".
 							int unnamed_code = 0;
-							for(int ii = 0; ii < rpr.Width; ++ ii) {
+							for(int ii = 0; ii < row.Width; ++ ii) {
 								m_Writer.WriteAttributeString(
 									(chcode != 0) ? chcode.ToString() : string.Format("x{0}", unnamed_code), 
-									m_ParamEncoder.Encode(rpr[ii]));
+									m_ParamEncoder.Encode(row[ii]));
 								//
 								if(chcode != 0) {
 									++ chcode;

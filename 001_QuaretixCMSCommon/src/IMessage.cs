@@ -13,7 +13,7 @@ namespace Quaretix.CMS.Common
         /// </summary>
         string GetParam(string key, ref bool found);
         string GetParam(string key);
-        bool TryGetParam(string p, out string value);
+        bool TryGetParam(string key, out string value);
         void SetParam(string key, string value);
         void SetParam(string key, int value);
         string this[string key] { get; set; }

@@ -30,19 +30,19 @@ namespace QUAVIVEL.Client
 
             DateTime ddate;
             bool tableFound = false;
-            Quaretix.CMS.Common.DataTable tb = resp.GetTable(tableName, ref tableFound);
+            Quaretix.CMS.Common.DataTable table = resp.GetTable(tableName, ref tableFound);
 
-            if (tableFound && tb.Count > 0)
+            if (tableFound && table.Count > 0)
             {
-                ret = new DomainSpecRegType[tb.Count];
-                for (int i = 0; i < tb.Count; i++)
+                ret = new DomainSpecRegType[table.Count];
+                for (int i = 0; i < table.Count; i++)
                 {
                     // Rows are read by position: column 0 is the domain name and column 1 its
                     // deletion date.
-                    ret[i].DomainName = tb[i][0];
+                    ret[i].DomainName = table[i][0];
                     // An unparseable or empty date becomes DateTime.MinValue instead of failing
                     // the whole list, so callers should treat MinValue as "no date".
-                    if (!DateTime.TryParse(tb[i][1], out ddate))
+                    if (!DateTime.TryParse(table[i][1], out ddate))
                         ddate = DateTime.MinValue;
                     ret[i].DeletedDate = ddate;
                 }
@@ -81,24 +81,24 @@ namespace QUAVIVEL.Client
 
             IResponse resp = m_client.SendMessage(msg);
 
-            bool tableFound = false;
+            bool paramFound = false;
             // Success is decided only by this exact response code; any other code, including
             // another success code, is handed to ResolveError.
             if (resp.Result.Value == 2251799813866322UL)
             {
                 // The found flag is reused and never checked, so a missing field leaves whatever
                 // GetParam returns for absent parameters instead of causing a failure.
-                info.DomainName = resp.GetParam("domain_name", ref tableFound);
-                info.CrDate = resp.GetParam("cr_date", ref tableFound);
-                info.ClId = resp.GetParam("cl_id", ref tableFound);
-                info.CrId = resp.GetParam("cr_id", ref tableFound);
-                info.UpId = resp.GetParam("up_id", ref tableFound);
-                info.UpDate = resp.GetParam("up_date", ref tableFound);
-                info.TrDate = resp.GetParam("tr_date", ref tableFound);
-                info.Registrant = resp.GetParam("registrant", ref tableFound);
-                info.NsSet = resp.GetParam("nsset", ref tableFound);
-                info.KeySet = resp.GetParam("keyset", ref tableFound);
-                info.ExDate = resp.GetParam("ex_date", ref tableFound);
+                info.DomainName = resp.GetParam("domain_name", ref paramFound);
+                info.CrDate = resp.GetParam("cr_date", ref paramFound);
+                info.ClId = resp.GetParam("cl_id", ref paramFound);
+                info.CrId = resp.GetParam("cr_id", ref paramFound);
+                info.UpId = resp.GetParam("up_id", ref paramFound);
+                info.UpDate = resp.GetParam("up_date", ref paramFound);
+                info.TrDate = resp.GetParam("tr_date", ref paramFound);
+                info.Registrant = resp.GetParam("registrant", ref paramFound);
+                info.NsSet = resp.GetParam("nsset", ref paramFound);
+                info.KeySet = resp.GetParam("keyset", ref paramFound);
+                info.ExDate = resp.GetParam("ex_date", ref paramFound);
                 info.Admin = QUAVIVELClient.ReadTable(resp, "admin");
                 info.TempContact = QUAVIVELClient.ReadTable(resp, "temp_contact");
                 ret = true;
@@ -145,7 +145,7 @@ namespace QUAVIVEL.Client
             msg.SetParamOrNone("domain_name", domainName);
 
             IResponse resp = m_client.SendMessage(msg);
-            bool tableFound = false;
+            bool paramFound = false;
             // The success code differs from the request code by a fixed offset in the shown pairs,
             // e.g. 2251799813816321 gives 2251799813866321; some pairs below break that pattern.
             if (resp.Result.Value == 2251799813866321UL)
@@ -153,7 +153,7 @@ namespace QUAVIVEL.Client
                 ret = true;
                 // A missing or unparseable "avail" flag turns an otherwise successful reply into a
                 // failure with an unknown error, though Reason is still filled.
-                if (!QUAVIVELClient.BoolTryParse(resp.GetParam("avail", ref tableFound), out check.Avail))
+                if (!QUAVIVELClient.BoolTryParse(resp.GetParam("avail", ref paramFound), out check.Avail))
                 {
                     error = new CZUnknownError();
                     ret = false;
@@ -506,12 +506,12 @@ namespace QUAVIVEL.Client
                     changeList = new Dictionary<string, bool>();
                     for (int i = 0; i < list.Count; i++)
                     {
-                        bool bTmp=false;
+                        bool involved=false;
                         // An unparseable flag is stored as false instead of failing the call.
-                        QUAVIVELClient.BoolTryParse(list[i][1], out bTmp);
+                        QUAVIVELClient.BoolTryParse(list[i][1], out involved);
                         // Dictionary.Add throws on a duplicate domain name, so a repeated row
                         // aborts the call after the connection was opened.
-                        changeList.Add(list[i][0], bTmp);
+                        changeList.Add(list[i][0], involved);
                     }
                 }
                 ret = true;

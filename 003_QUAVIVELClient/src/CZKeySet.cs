@@ -60,32 +60,32 @@ namespace QUAVIVEL.Client
             byte alg, digest_type;
             int maxsiglife;
             bool table_exists = false;
-            DataTable val = resp.GetTable(tableName, ref table_exists);
-            if (table_exists && val.Count > 0)
+            DataTable table = resp.GetTable(tableName, ref table_exists);
+            if (table_exists && table.Count > 0)
             {
-                retVal = new DSType[val.Count];
-                for (int i = 0; i < val.Count; i++)
+                retVal = new DSType[table.Count];
+                for (int i = 0; i < table.Count; i++)
                 {
                     // A field that fails to parse becomes 0 instead of failing the call, e.g. key
                     // tag "70000" is beyond ushort and is stored as 0.
-                    if (!ushort.TryParse(val[i][0], out keytag))
+                    if (!ushort.TryParse(table[i][0], out keytag))
                         keytag = 0;
                     // Writing through retVal[i] only changes the stored element if DSType is a
                     // struct; the method depends on that.
                     retVal[i].KeyTag = keytag;
 
-                    if (!byte.TryParse(val[i][1], out alg))
+                    if (!byte.TryParse(table[i][1], out alg))
                         alg = 0;
                     retVal[i].Alg = alg;
 
-                    if (!byte.TryParse(val[i][2], out digest_type))
+                    if (!byte.TryParse(table[i][2], out digest_type))
                         digest_type = 0;
                     retVal[i].DigestType = digest_type;
 
                     // The digest is copied as text without any check.
-                    retVal[i].Digest = val[i][3];
+                    retVal[i].Digest = table[i][3];
 
-                    if (!int.TryParse(val[i][4], out maxsiglife))
+                    if (!int.TryParse(table[i][4], out maxsiglife))
                         maxsiglife = 0;
                     retVal[i].MaxSigLife = maxsiglife;
                 }

@@ -164,9 +164,9 @@ namespace QUAVIVEL.Client
 			if (data != null)
 			{
 				DataTable table=new DataTable(1);
-				foreach(string tmpElement in data)
+				foreach(string element in data)
 				{
-					table.AddRow(tmpElement);
+					table.AddRow(element);
 				}
 				if (table.Count > 0)
 				{
@@ -182,9 +182,9 @@ namespace QUAVIVEL.Client
 			if ((data != null) && (data.Length > 0))
 			{
 				DataTable table=new DataTable(data[0].Length);
-				foreach(string[] tmpArray in data)
+				foreach(string[] row in data)
 				{
-					table.AddRow(tmpArray);
+					table.AddRow(row);
 				}
 				if (table.Count > 0)
 				{
