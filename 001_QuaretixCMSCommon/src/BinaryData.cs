@@ -8,7 +8,6 @@ namespace Quaretix.CMS.Common
     public class BinaryData: IDisposable
     {
         private byte[]  m_Data;
-        // EP13-08 - Cmspu - Base64 support
         private BinaryDataFormat    m_SuggestedFormat;
 				
 		/// <summary>
@@ -52,7 +51,6 @@ namespace Quaretix.CMS.Common
             }
         }
         
-        // EP13-08 - Cmspu - Base64 support
         public BinaryDataFormat SuggestedFormat
         {
             get {

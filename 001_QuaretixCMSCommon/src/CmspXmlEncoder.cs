@@ -22,7 +22,6 @@ namespace Quaretix.CMS.Common
 		//
 		private IParamEncoder  m_ParamEncoder;
 		
-		// EP13-08 - Cmspu - Base64 support
 		private readonly BinaryDataFormat    m_DefaultBinDataFormat = BinaryDataFormat.Hex;
 		private bool           m_XmlFragment = true;
 
@@ -46,7 +45,6 @@ namespace Quaretix.CMS.Common
 			if(stream_encoding == null) {
 				throw new ArgumentNullException("stream_encoding");
 			}
-			// EP13-08
 			if(binfmt == BinaryDataFormat.Auto) {
 				throw new ArgumentException("Default protocol binary data format cannot be Auto");
 			}

@@ -12,7 +12,6 @@ namespace Quaretix.CMS.Common.Core
 		private             uint                m_mid;
         //
         private             ParamDictionary     m_params = new ParamDictionary();
-        // EP13-08 - Cmspu
         private             DataTableDictionary m_tables;
         private             BinaryData          m_bindata;
 
@@ -102,7 +101,6 @@ namespace Quaretix.CMS.Common.Core
 			return m_params.TryGetValue(key, out value);
 		}
 		
-		// EP13-12-mid improvements
 		public void SetParamOrNone(string key, string value)
 		{
 			if(value != null) {
@@ -128,7 +126,6 @@ namespace Quaretix.CMS.Common.Core
 		    m_params[key] = Convert.ToString(value);
 		}
 		
-		// EP13-08 TABLES
 		public void SetTable(string key, DataTable tbl)
 		{
 			if(tbl == null) {
